@@ -36,7 +36,8 @@ public static class UpdateChecker
     {
         try
         {
-            var json = await Http.GetStringAsync(ManifestUrl);
+            var json = await Http.GetStringAsync(
+                Environment.GetEnvironmentVariable("SMPE_MANIFEST_URL") ?? ManifestUrl);
             // GetProperty throws when any expected key is missing. The catch turns that into a
             // null manifest, while a JSON null value becomes an empty string.
             var doc = JsonSerializer.Deserialize<JsonElement>(json);
