@@ -93,11 +93,12 @@ public static class StubServer
         app.MapPost("/api/link", async (HttpRequest request) =>
         {
             var form = await request.ReadFormAsync();
+            string email = form["email"].ToString();
             var server = new LinkedServer(form["minecraftName"].ToString(), form["serverAddress"].ToString());
             lock (gate)
             {
-                if (!servers.TryGetValue(form["email"].ToString(), out var list))
-                    servers[form["email"].ToString()] = list = new List<LinkedServer>();
+                if (!servers.TryGetValue(email, out var list))
+                    servers[email] = list = new List<LinkedServer>();
                 list.Add(server);
             }
             return Results.Ok();
