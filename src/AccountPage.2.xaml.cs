@@ -79,9 +79,14 @@ public partial class AccountPage : ContentPage
             ErrorLabel.Text = $"Error: {ex.Message}";
         }
 
-        // Resets the view whenever the store still has no session after this attempt.
+        // Resets the view whenever the store still has no session after this attempt, keeping the
+        // message just written to the error label.
         if (App.GlobalSessionStore.CurrentSession == null)
+        {
+            var errorText = ErrorLabel.Text;
             ShowSignedOut();
+            ErrorLabel.Text = errorText;
+        }
     }
     
     private void OnOpenSignInPageClicked(object? sender, EventArgs e)
