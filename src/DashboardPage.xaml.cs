@@ -9,7 +9,6 @@ public partial class DashboardPage : ContentPage
         InitializeComponent();
         this.serverAddress = serverAddress;
 
-        Browser.Navigating += (_, _) => { };
         Browser.Navigated += (_, _) => { LoadingPanel.IsVisible = false; };
 
         Loaded += async (_, _) => await NavigateAsync();
@@ -19,9 +18,8 @@ public partial class DashboardPage : ContentPage
     {
         try
         {
-            string page = await LocalAssetServer.StartAsync() + "dashboard.html?server="
+            Browser.Source = await LocalAssetServer.StartAsync() + "dashboard.html?server="
                 + Uri.EscapeDataString(serverAddress);
-            Browser.Source = page;
         }
         catch (Exception ex)
         {
