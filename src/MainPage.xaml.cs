@@ -4,7 +4,7 @@ namespace SmpEssentials;
 
 public partial class MainPage : ContentPage
 {
-    private Services.UpdateChecker.Manifest? manifest;
+    private UpdateChecker.Manifest? manifest;
 
     public MainPage()
     {
