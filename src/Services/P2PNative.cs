@@ -165,8 +165,7 @@ public static class P2PNative
 
                     // The bytes are in network order, so IPAddress yields the dotted form
                     // directly.
-                    var ip = new IPAddress(xIp).ToString();
-                    return new ObservedAddress(ip, xPort);
+                    return new ObservedAddress(new IPAddress(xIp).ToString(), xPort);
                 }
             }
             else if (attrType == 0x0001 && attrLen >= 8 && data[valueStart + 1] == 0x01) // legacy MAPPED-ADDRESS, IPv4
