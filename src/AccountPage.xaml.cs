@@ -6,7 +6,7 @@ public partial class AccountPage : ContentPage
 {
     // Cancelled if the user backs out while waiting for confirmation, so leftover polling
     // doesn't keep running after this page is gone.
-    private CancellationTokenSource pollCts;
+    private CancellationTokenSource? pollCts;
 
     public AccountPage()
     {
